@@ -212,7 +212,7 @@ public static class VaultFile
     /// Ceiling division with a floor of one chunk: length 65536 with chunk size 65536 gives 1
     /// chunk, and 65537 gives 2.
     /// </summary>
-    private static long ChunkCount(long length, int chunkSize) => Math.Max(1, (length + chunkSize - 1) / chunkSize);
+    internal static long ChunkCount(long length, int chunkSize) => Math.Max(1, (length + chunkSize - 1) / chunkSize);
 
     private static void ChunkNonce(ReadOnlySpan<byte> header, long index, Span<byte> nonce)
     {

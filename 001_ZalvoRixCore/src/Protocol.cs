@@ -70,3 +70,9 @@ public sealed record PrintRequest(Guid DocumentId, int Pages, string PrinterName
 
 /// <summary>Result of a print permission request.</summary>
 public sealed record PrintResponse(bool Allowed, int? PrintsLeft, string Message);
+
+/// <summary>One event the viewer reports, such as a page viewed or a capture tool seen.</summary>
+public sealed record ViewerEvent(Guid DocumentId, string Kind, string Detail, DateTime Utc);
+
+/// <summary>The newest published viewer, from api/viewer/latest.</summary>
+public sealed record ViewerUpdateInfo(string Version, long Size, string DownloadPath, string Sha256);

@@ -327,7 +327,7 @@ public partial class VideoWindow : Window
             {
                 _lastGuardReport = DateTime.UtcNow;
                 App.Opener.Report(_license.DocumentId,
-                    state == GuardState.PhoneSeen ? "PhoneDetected" : "CameraBlocked",
+                    state == GuardState.Phone ? "PhoneDetected" : "CameraBlocked",
                     "During video");
                 App.Client.FlushEventsAsync();
             }
