@@ -4,7 +4,6 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows;
-using System.Windows.Threading;
 using ZalvoRix.Core;
 using ZalvoRix.Viewer.Services;
 using Microsoft.Web.WebView2.Core;
@@ -40,13 +39,8 @@ public partial class VideoWindow : Window
     /// seek and read from interleaving with another seek or with disposal.
     /// </summary>
     private readonly object _streamLock = new();
-    private readonly DispatcherTimer _watch = new() { Interval = TimeSpan.FromSeconds(5) };
-    /// <summary>
-    /// Each capture tool is reported once per window, matched ignoring case; the banner still lists
-    /// every tool seen on each tick.
-    /// </summary>
-    private readonly HashSet<string> _reportedTools = new(StringComparer.OrdinalIgnoreCase);
-    private PhoneGuard? _guard;
+    /// <summary>Capture affinity, the 5-second watch and the phone guard, shared with ReaderWindow.</summary>
+    private readonly WindowGuard _windowGuard;
     private bool _phoneCovered;
     /// <summary>
     /// Set by Deactivated, cleared by Activated; the cover stays up while this or the phone flag is
@@ -69,9 +63,9 @@ public partial class VideoWindow : Window
                         (_license.ExpiresUtc is { } e ? $" · until {e.ToLocalTime():dd-MMM-yyyy}" : "") +
                         (video.Offline ? " · offline" : "");
 
-        // Capture protection must come up before anything is shown. If it cannot be enabled,
-        // nothing is shown at all — ever, not "only when a check fires".
-        SourceInitialized += (_, _) => ProtectFromCapture();
+        // A video is always kept out of captures, whatever the licence says.
+        _windowGuard = new WindowGuard(this, _license, true, "video", "watched", Banner, BannerText,
+            covered => { _phoneCovered = covered; UpdateCover(); });
 
         // Clicking away from the window hides and pauses the picture rather than leaving a
         // full image on a window someone can see over someone's shoulder.
@@ -85,7 +79,7 @@ public partial class VideoWindow : Window
         {
             // Mode 0 skips the webcam entirely; when the guard refuses to start, the player is
             // never created.
-            if (_license.PhoneGuardMode > 0 && !await StartPhoneGuardAsync())
+            if (_license.PhoneGuardMode > 0 && !await _windowGuard.StartPhoneGuardAsync())
             {
                 Close();
                 return;
@@ -94,8 +88,7 @@ public partial class VideoWindow : Window
         };
         Closed += (_, _) =>
         {
-            _watch.Stop();
-            _guard?.Dispose();
+            _windowGuard.Dispose();
             // The browser is disposed before the stream so that no later range request reaches a
             // disposed stream.
             Web.Dispose();
@@ -106,27 +99,6 @@ public partial class VideoWindow : Window
             // background.
             App.Client.FlushEventsAsync();
         };
-
-        _watch.Tick += (_, _) => Watch();
-        _watch.Start();
-    }
-
-    // ------------------------------------------------- capture protection
-
-    private void ProtectFromCapture()
-    {
-        var handle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-        // Exclusion from capture is tried first; monitor-only affinity is the fallback, which
-        // still keeps the content out of captures.
-        if (Native.SetWindowDisplayAffinity(handle, Native.WDA_EXCLUDEFROMCAPTURE))
-            return;
-        if (Native.SetWindowDisplayAffinity(handle, Native.WDA_MONITOR))
-            return;
-        MessageBox.Show(this,
-            "Screen-capture protection could not be enabled on this PC, so the video cannot be shown.",
-            "ZalvoRix");
-        // Neither affinity took effect, so the window closes before any content is loaded.
-        Close();
     }
 
     // --------------------------------------------------------- the player
@@ -288,85 +260,5 @@ public partial class VideoWindow : Window
         }
         Cover.Visibility = Visibility.Collapsed;
         Web.Visibility = Visibility.Visible;
-    }
-
-    // ----------------------------------------------------------- phone guard
-
-    private async Task<bool> StartPhoneGuardAsync()
-    {
-        // Mode 1 uses the webcam when it can, and the video still plays without one; mode 2 or
-        // higher refuses to play without a camera.
-        var required = _license.PhoneGuardMode >= 2;
-        var (guard, failure) = await PhoneGuard.StartAsync();
-        if (guard is null)
-        {
-            // A failure to start is reported in both modes, even when playback goes on.
-            App.Opener.Report(_license.DocumentId, "NoCamera", failure.ToString());
-            if (!required) return true;
-            MessageBox.Show(this,
-                failure == GuardStartFailure.CameraDenied
-                    ? "This video needs the webcam, but Windows blocks camera access. Turn on " +
-                      "Settings → Privacy & security → Camera → \"Let desktop apps access your " +
-                      "camera\"."
-                    : "This video can only be watched on a PC with a working webcam.",
-                "ZalvoRix");
-            return false;
-        }
-        _guard = guard;
-
-        // The guard raises this off the UI thread; the change is marshalled back before the cover
-        // is touched.
-        guard.StateChanged += (state, frame) => Dispatcher.BeginInvoke(() =>
-        {
-            _phoneCovered = state != GuardState.Clear;
-            UpdateCover();
-
-            // A phone held up or a covered lens is worth reporting — it is how someone tries to
-            // film the picture — but not once per frame.
-            if (_phoneCovered && DateTime.UtcNow - _lastGuardReport >= TimeSpan.FromSeconds(30))
-            {
-                _lastGuardReport = DateTime.UtcNow;
-                App.Opener.Report(_license.DocumentId,
-                    state == GuardState.Phone ? "PhoneDetected" : "CameraBlocked",
-                    "During video");
-                App.Client.FlushEventsAsync();
-            }
-        });
-        return true;
-    }
-    private DateTime _lastGuardReport = DateTime.MinValue;
-
-    // ------------------------------------------------ expiry + capture tools
-
-    private void Watch()
-    {
-        // The stream knows nothing of the licence's end: it is checked here, and past it the
-        // window closes.
-        if (_license.ExpiresUtc is { } end && end <= DateTime.UtcNow)
-        {
-            _watch.Stop();
-            MessageBox.Show(this, "Your access to this video has ended.", "ZalvoRix");
-            Close();
-            return;
-        }
-
-        // A remote session that starts during playback closes the window, not only one found at
-        // open.
-        if (_license.BlockRemoteDesktop && EnvironmentGuard.IsRemoteSession())
-        {
-            _watch.Stop();
-            App.Opener.Report(_license.DocumentId, "RemoteSessionBlocked", "Remote Desktop started during video");
-            Close();
-            return;
-        }
-
-        var tools = EnvironmentGuard.RunningCaptureTools();
-        // Add returns false for a tool already reported, so the filter lets through only tools
-        // that are new to this window.
-        foreach (var t in tools.Where(_reportedTools.Add))
-            App.Opener.Report(_license.DocumentId, "CaptureToolSeen", t);
-        Banner.Visibility = tools.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
-        BannerText.Text = "Screen capture / remote tool running (" + string.Join(", ", tools) +
-                          "). This window appears black in recordings, and the activity is reported.";
     }
 }
