@@ -19,6 +19,8 @@ public sealed class VaultClient(ViewerStore store)
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(30) };
     /// <summary>Events wait here until the server has taken them.</summary>
     private readonly List<ViewerEvent> _pending = [];
+    /// <summary>One flush at a time, so a batch is neither sent twice nor removed twice.</summary>
+    private readonly SemaphoreSlim _flushing = new(1, 1);
 
     public static string DescribeConnectionError(Exception ex) => ex is TaskCanceledException
         ? "The server did not answer in time. Check your internet connection and try again."
@@ -56,17 +58,22 @@ public sealed class VaultClient(ViewerStore store)
     /// <summary>Sends the pending events; they stay pending while the server can't take them.</summary>
     public async Task FlushEventsAsync()
     {
-        ViewerEvent[] batch;
-        lock (_pending) batch = [.. _pending];
-        if (batch.Length == 0 || !store.IsActivated) return;
+        await _flushing.WaitAsync();
         try
         {
+            ViewerEvent[] batch;
+            lock (_pending) batch = [.. _pending];
+            if (batch.Length == 0 || !store.IsActivated) return;
             (await SendAsync(HttpMethod.Post, null, "api/events", batch)).Dispose();
             lock (_pending) _pending.RemoveRange(0, batch.Length);
         }
         catch (Exception)
         {
             // Timers and unawaited calls run this, so nothing may escape; the next flush retries.
+        }
+        finally
+        {
+            _flushing.Release();
         }
     }
 

@@ -63,9 +63,9 @@ public sealed class ViewerStore
         return key;
     }
 
-    /// <summary>A stable hash of this machine and Windows account.</summary>
+    /// <summary>A stable hash of this machine and Windows account; it does not change with Windows updates.</summary>
     public static string DeviceFingerprint() => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(
-        $"{Environment.MachineName}|{Environment.UserName}|{Environment.OSVersion.VersionString}|{Environment.ProcessorCount}")));
+        $"{Environment.MachineName}|{Environment.UserName}|{Environment.ProcessorCount}")));
 
     public void SaveActivation(string server, ActivateResponse response) => Save(new ViewerSettings
         {
