@@ -201,8 +201,9 @@ public partial class LibraryWindow : Window
             return;
 
         // The list is copied first because closing a window changes Application.Current.Windows.
-        // Reader windows are closed before the store is deactivated.
-        foreach (var reader in Application.Current.Windows.OfType<ReaderWindow>().ToList())
+        // Reader and video windows are closed before the store is deactivated: a playing video
+        // holds its saved file open, which would stop the saved documents from being deleted.
+        foreach (var reader in Application.Current.Windows.OfType<Window>().Where(w => w is ReaderWindow or VideoWindow).ToList())
             reader.Close();
         App.Store.Deactivate();
 
