@@ -75,7 +75,8 @@ public sealed class PhoneGuard : IDisposable
     /// </summary>
     public static async Task<bool> EnsureModelAsync()
     {
-        string expected = ViewerStore.BuildSetting("PhoneModelSha256");
+        // Hex in either case: HashOf gives upper case, sha256sum lower case.
+        string expected = ViewerStore.BuildSetting("PhoneModelSha256").ToUpperInvariant();
         if (File.Exists(ModelPath) && (expected.Length == 0 || HashOf(ModelPath) == expected))
             return true;
         try
@@ -239,14 +240,14 @@ public sealed class PhoneGuard : IDisposable
                 if (x < nw && y < nh)
                 {
                     int sx = Math.Min(f.Width - 1, (int)(x / scale));
-                    int o = (sy * f.Width + sx) * 4;     // BGRA
-                    input[0, 0, y, x] = f.Bgra[o];
-                    input[0, 1, y, x] = f.Bgra[o + 1];
-                    input[0, 2, y, x] = f.Bgra[o + 2];
+                    int o = (sy * f.Width + sx) * 4;     // BGRA in, RGB 0..1 out
+                    input[0, 0, y, x] = f.Bgra[o + 2] / 255f;
+                    input[0, 1, y, x] = f.Bgra[o + 1] / 255f;
+                    input[0, 2, y, x] = f.Bgra[o] / 255f;
                     sum += f.Bgra[o + 1];
                     cnt++;
                 }
-                else input[0, 0, y, x] = input[0, 1, y, x] = input[0, 2, y, x] = 114f;
+                else input[0, 0, y, x] = input[0, 1, y, x] = input[0, 2, y, x] = 114f / 255f;
             }
         }
         using var results = _session.Run([NamedOnnxValue.CreateFromTensor(_inputName, input)]);
