@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using ZalvoRix.Core;
 
@@ -41,7 +42,7 @@ public static class Updater
     }
 
     /// <summary>
-    /// Download the server's copy, verify its checksum, then hand over to it
+    /// Download the server's copy, verify its checksum and signature, then hand over to it
     /// (which installs and relaunches). Returns null on success, a short
     /// message otherwise.
     /// </summary>
@@ -61,6 +62,13 @@ public static class Updater
             if (!string.Equals(actual, info.Sha256, StringComparison.OrdinalIgnoreCase))
                 return "The downloaded update did not match the server's checksum, so it was not installed.";
             await File.WriteAllBytesAsync(target, bytes);
+            // The checksum comes from the same server as the file, so it only shows that the
+            // download is whole; the file runs only when signed by this copy's own publisher.
+            if (!SignedBySamePublisher(target))
+            {
+                File.Delete(target);
+                return "The downloaded update is not signed by the publisher of this copy, so it was not installed.";
+            }
             var psi = new ProcessStartInfo(target) { UseShellExecute = false };
             psi.ArgumentList.Add(AutoUpdateArg);
             psi.ArgumentList.Add(Environment.ProcessId.ToString());
@@ -72,6 +80,28 @@ public static class Updater
                                         or System.ComponentModel.Win32Exception)
         {
             return "The update could not be downloaded: " + ex.Message;
+        }
+    }
+
+    /// <summary>
+    /// True when the file's Authenticode signature is valid and its signer has the same subject
+    /// as the signer of the running exe; an unsigned running exe accepts no update.
+    /// </summary>
+    private static bool SignedBySamePublisher(string path)
+    {
+        try
+        {
+            // CreateFromSignedFile is obsolete, but X509CertificateLoader has no way to read a
+            // signed file's signer.
+#pragma warning disable SYSLIB0057
+            return Environment.ProcessPath is { } self && Native.IsTrustedSigned(path)
+                   && X509Certificate.CreateFromSignedFile(path).Subject
+                   == X509Certificate.CreateFromSignedFile(self).Subject;
+#pragma warning restore SYSLIB0057
+        }
+        catch (CryptographicException)
+        {
+            return false;
         }
     }
 
