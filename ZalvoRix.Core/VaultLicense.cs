@@ -22,7 +22,7 @@ public sealed record VaultLicense
 
     public Guid DocumentId { get; init; }
     public string DocumentTitle { get; init; } = "";
-    public string MediaType { get; init; } = "application/pdf";
+    public string MediaType { get; init; } = MediaTypes.Pdf;
     public int PageCount { get; init; }
 
     public Guid ReaderId { get; init; }

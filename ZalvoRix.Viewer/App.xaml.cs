@@ -7,6 +7,7 @@
  */
 using System.IO;
 using System.Windows;
+using ZalvoRix.Core;
 using ZalvoRix.Viewer.Services;
 
 namespace ZalvoRix.Viewer;
@@ -41,7 +42,7 @@ public partial class App : Application
             return;
         }
 
-        if (e.Args.Contains("--auto-update"))
+        if (e.Args.Contains(Updater.AutoUpdateArg))
         {
             // Receives the full argument list; the app shuts down afterwards whether or not the
             // update succeeded.
@@ -61,7 +62,7 @@ public partial class App : Application
         // Takes the first argument that ends in .ipkv, in any case, and names an existing file; it
         // is null when none does.
         var file = e.Args.FirstOrDefault(a =>
-            a.EndsWith(".ipkv", StringComparison.OrdinalIgnoreCase) && File.Exists(a));
+            a.EndsWith(VaultFile.Extension, StringComparison.OrdinalIgnoreCase) && File.Exists(a));
         if (Store.IsActivated) ShowLibrary(file);
         else
         {

@@ -132,7 +132,7 @@ public partial class LibraryWindow : Window
     {
         try
         {
-            var head = new byte[48];
+            var head = new byte[VaultFile.HeaderSize];
             // ReadExactly throws EndOfStreamException for a file under 48 bytes. It is an
             // IOException, so the catch below reports it.
             using (var f = File.OpenRead(path))

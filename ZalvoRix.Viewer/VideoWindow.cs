@@ -229,7 +229,7 @@ public partial class VideoWindow : Window
 <div id=""wrap"">
   <video id=""v"" src=""{Host}video"" controls autoplay controlsList=""nodownload noremoteplayback nofullscreen""
          disablePictureInPicture disableRemotePlayback></video>
-  <div id=""mark"">{marks}<div class=""t"">{WebUtility.HtmlEncode("ID " + TraceCodes.Format(_license.TraceCode))}</div></div>
+  <div id=""mark"">{marks}<div class=""t"">{WebUtility.HtmlEncode(TraceCodes.Prefix + TraceCodes.Format(_license.TraceCode))}</div></div>
 </div>
 <script>
   const v=document.getElementById('v'),m=document.getElementById('mark'),w=document.getElementById('wrap');

@@ -98,7 +98,7 @@ public sealed class PdfPages : IDisposable
     private static BitmapSource Stamp(BitmapSource page, int w, int h, string watermark, int opacityPercent,
         string traceCode)
     {
-        var trace = traceCode.Length > 0 ? "ID " + TraceCodes.Format(traceCode) : "";
+        var trace = traceCode.Length > 0 ? TraceCodes.Prefix + TraceCodes.Format(traceCode) : "";
         var visual = new DrawingVisual();
         using (var dc = visual.RenderOpen())
         {
