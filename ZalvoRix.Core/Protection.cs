@@ -67,7 +67,7 @@ public static class VaultFile
         header.CopyTo(aad, 0);
 
         long done = 0;
-        int hdrPos = HeaderSize;
+        int chunkPos = HeaderSize;
         for (long i = 0; i < chunks; i++)
         {
             int len = (int)Math.Min(chunkSize, plain.Length - done);
@@ -77,11 +77,11 @@ public static class VaultFile
             aad[HeaderSize] = i == chunks - 1 ? (byte)1 : (byte)0;
             aes.Encrypt(nonce,
                 plain.AsSpan((int)done, len),
-                file.AsSpan(hdrPos, len),
-                file.AsSpan(hdrPos + len, TagSize), aad);
+                file.AsSpan(chunkPos, len),
+                file.AsSpan(chunkPos + len, TagSize), aad);
             done += len;
             // Each chunk is written as len ciphertext bytes followed directly by its tag.
-            hdrPos += len + TagSize;
+            chunkPos += len + TagSize;
         }
         return file;
     }
@@ -103,7 +103,7 @@ public static class VaultFile
         header.CopyTo(aad);
 
         long done = 0;
-        int hdrPos = HeaderSize;
+        int chunkPos = HeaderSize;
         for (long i = 0; i < chunks; i++)
         {
             int len = (int)Math.Min(info.ChunkSize, info.PlainLength - done);
@@ -112,11 +112,11 @@ public static class VaultFile
             // A tag mismatch from a wrong key, an altered chunk or header, or a chunk at the wrong
             // position throws and aborts the whole document.
             aes.Decrypt(nonce,
-                file.AsSpan(hdrPos, len),
-                file.AsSpan(hdrPos + len, TagSize),
+                file.AsSpan(chunkPos, len),
+                file.AsSpan(chunkPos + len, TagSize),
                 plain.AsSpan((int)done, len), aad);
             done += len;
-            hdrPos += len + TagSize;
+            chunkPos += len + TagSize;
         }
         return plain;
     }

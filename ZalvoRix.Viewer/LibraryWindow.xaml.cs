@@ -203,8 +203,8 @@ public partial class LibraryWindow : Window
         // The list is copied first because closing a window changes Application.Current.Windows.
         // Reader and video windows are closed before the store is deactivated: a playing video
         // holds its saved file open, which would stop the saved documents from being deleted.
-        foreach (var reader in Application.Current.Windows.OfType<Window>().Where(w => w is ReaderWindow or VideoWindow).ToList())
-            reader.Close();
+        foreach (var window in Application.Current.Windows.OfType<Window>().Where(w => w is ReaderWindow or VideoWindow).ToList())
+            window.Close();
         App.Store.Deactivate();
 
         var activation = new ActivationWindow();

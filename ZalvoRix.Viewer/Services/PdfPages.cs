@@ -145,13 +145,13 @@ public sealed class PdfPages : IDisposable
                 {
                     // The trace text is kept a little darker than the hatch: alpha is a+25,
                     // clamped to 45..220.
-                    var cell = new SolidColorBrush(Color.FromArgb((byte)Math.Clamp(a + 25, 45, 220),
+                    var traceBrush = new SolidColorBrush(Color.FromArgb((byte)Math.Clamp(a + 25, 45, 220),
                         70, 70, 95));
-                    cell.Freeze();
-                    var ticket = new FormattedText(trace, CultureInfo.InvariantCulture,
+                    traceBrush.Freeze();
+                    var traceText = new FormattedText(trace, CultureInfo.InvariantCulture,
                         FlowDirection.LeftToRight, new Typeface(new FontFamily("Consolas"),
                             FontStyles.Normal, FontWeights.Bold, FontStretches.Normal),
-                        Math.Max(13, w / 85.0), cell, 1);
+                        Math.Max(13, w / 85.0), traceBrush, 1);
                     // The copier's identity travels as 12 cells spread over the page,
                     // so a single crop can't exclude it.
                     for (int row = 0; row < 4; row++)
@@ -160,19 +160,19 @@ public sealed class PdfPages : IDisposable
                         {
                             // Columns sit at 6%, 38% and 70% of the width, plus 12% on odd rows.
                             // Rows sit at 10%, 33%, 56% and 79% of the height.
-                            dc.DrawText(ticket, new Point(w * (0.06 + col * 0.32 + (row % 2) * 0.12),
-                                                          h * (0.10 + row * 0.23)));
+                            dc.DrawText(traceText, new Point(w * (0.06 + col * 0.32 + (row % 2) * 0.12),
+                                                             h * (0.10 + row * 0.23)));
                         }
                     }
                 }
                 // A steady footer line at the bottom edge carries the watermark and the trace code.
-                var stamp = new SolidColorBrush(Color.FromArgb(170, 60, 60, 60));
-                stamp.Freeze();
-                var data = new FormattedText(
+                var footerBrush = new SolidColorBrush(Color.FromArgb(170, 60, 60, 60));
+                footerBrush.Freeze();
+                var footer = new FormattedText(
                     watermark.Replace("\n", "  ·  ") + (trace.Length > 0 ? "  ·  " + trace : ""),
                     CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
-                    new Typeface("Segoe UI"), Math.Max(12, w / 90.0), stamp, 1.0);
-                dc.DrawText(data, new Point((w - data.Width) / 2, h - data.Height - 6));
+                    new Typeface("Segoe UI"), Math.Max(12, w / 90.0), footerBrush, 1.0);
+                dc.DrawText(footer, new Point((w - footer.Width) / 2, h - footer.Height - 6));
             }
         }
         // At 96 DPI, device-independent units equal pixels, so the drawing coordinates match w×h.

@@ -165,7 +165,7 @@ public sealed class PhoneGuard : IDisposable
         var state = GuardState.Clear;
         int clearStreak = 0;
         int missingStreak = 0;              // polls in a row without a frame
-        var feedAbsentSince = DateTime.UtcNow.AddSeconds(2);
+        var graceEnds = DateTime.UtcNow.AddSeconds(2);
         while (!ct.IsCancellationRequested)
         {
             Thread.Sleep(IntervalMs);
@@ -193,7 +193,7 @@ public sealed class PhoneGuard : IDisposable
             }
 
             // Grace period: ignore anything before the feed has settled.
-            if (DateTime.UtcNow < feedAbsentSince) continue;
+            if (DateTime.UtcNow < graceEnds) continue;
 
             var raw = score >= Threshold ? GuardState.Phone
                 : missingStreak >= 5 || mean >= 0 && mean < DarkMean ? GuardState.Covered
