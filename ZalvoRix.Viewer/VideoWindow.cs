@@ -202,7 +202,7 @@ public partial class VideoWindow : Window
             new MemoryStream(buffer), 206, "Partial Content",
             "Cache-Control: no-store\r\n" +
             $"Content-Type: {_license.MediaType}\r\n" +
-            $"Accept-Ranges: bytes\r\n" +
+            "Accept-Ranges: bytes\r\n" +
             $"Content-Range: bytes {start}-{end}/{total}\r\n" +
             $"Content-Length: {buffer.Length}");
     }
@@ -244,8 +244,7 @@ public partial class VideoWindow : Window
     private void UpdateCover()
     {
         // Either reason alone hides the video; it reappears only when both are clear.
-        var cover = _focusCovered || _phoneCovered;
-        if (cover)
+        if (_focusCovered || _phoneCovered)
         {
             // The script does nothing until the browser has started, so the pause is skipped while
             // the page is still loading.

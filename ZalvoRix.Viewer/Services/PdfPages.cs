@@ -124,7 +124,7 @@ public sealed class PdfPages : IDisposable
                 // The page diagonal bounds the grid; once rotated about the centre, any shorter
                 // span would leave corners bare. For example, 1000×1414 gives an extent of about
                 // 1732.
-                double extent = Math.Sqrt((double)(w * w + h * h));
+                double extent = Math.Sqrt(w * w + h * h);
                 // Translate first, then rotate, so the -30° turn pivots on the page centre. Each
                 // of the two pushes is undone by one of the two Pops below.
                 dc.PushTransform(new TranslateTransform(w / 2.0, h / 2.0));
@@ -133,7 +133,7 @@ public sealed class PdfPages : IDisposable
                 for (double y = -extent; y < extent; y += stepY, hatchRow++)
                 {
                     // Odd rows shift by half a step so the columns stagger instead of lining up.
-                    double off = (hatchRow % 2 == 0 ? 0 : stepX / 2);
+                    double off = hatchRow % 2 == 0 ? 0 : stepX / 2;
                     for (double x = -extent + off; x < extent; x += stepX)
                     {
                         dc.DrawText(wm, new Point(x, y));
