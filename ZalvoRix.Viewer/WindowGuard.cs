@@ -91,7 +91,7 @@ public sealed class WindowGuard : IDisposable
         if (guard is null)
         {
             // A failure to start is reported in both modes, even when the window goes on.
-            App.Opener.Report(_license.DocumentId, "NoCamera", failure.ToString());
+            App.Opener.Report(_license.DocumentId, EventKinds.NoCamera, failure.ToString());
             if (!required) return true;
             MessageBox.Show(_window,
                 failure == GuardStartFailure.CameraDenied
@@ -117,7 +117,7 @@ public sealed class WindowGuard : IDisposable
             {
                 _lastGuardReport = DateTime.UtcNow;
                 App.Opener.Report(_license.DocumentId,
-                    state == GuardState.Phone ? "PhoneDetected" : "CameraBlocked",
+                    state == GuardState.Phone ? EventKinds.PhoneDetected : EventKinds.CameraBlocked,
                     $"During {_what}");
                 _ = App.Client.FlushEventsAsync();
             }
@@ -145,7 +145,7 @@ public sealed class WindowGuard : IDisposable
         if (_license.BlockRemoteDesktop && EnvironmentGuard.IsRemoteSession())
         {
             _watch.Stop();
-            App.Opener.Report(_license.DocumentId, "RemoteSessionBlocked", $"Remote Desktop started during {_what}");
+            App.Opener.Report(_license.DocumentId, EventKinds.RemoteSessionBlocked, $"Remote Desktop started during {_what}");
             _window.Close();
             return;
         }
@@ -154,7 +154,7 @@ public sealed class WindowGuard : IDisposable
         // Add returns false for a tool already reported, so the filter lets through only tools
         // that are new to this window.
         foreach (var t in tools.Where(_reportedTools.Add))
-            App.Opener.Report(_license.DocumentId, "CaptureToolSeen", t);
+            App.Opener.Report(_license.DocumentId, EventKinds.CaptureToolSeen, t);
         _banner.Visibility = tools.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         // Only a window kept out of captures can claim to appear black in them.
         _bannerText.Text = "Screen capture / remote tool running (" + string.Join(", ", tools) +
